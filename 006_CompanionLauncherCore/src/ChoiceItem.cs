@@ -1,0 +1,3 @@
+namespace Companion.Launcher.Core;
+
+public sealed record ChoiceItem(string Value, string Label);
