@@ -32,6 +32,7 @@ public enum OptionKind
     Integer,
     Choice,
     Text,
+    FilePath,
 }
 
 public enum CopierHeaderRule

@@ -41,6 +41,10 @@ public static class OptionValidation
                 && option.Choices.Any(choice => choice.Value == value.GetString()),
             OptionKind.Text => value.ValueKind == JsonValueKind.String
                 && (value.GetString()?.Length ?? 0) <= 16_384,
+            // "" while no path is set; otherwise a full path.
+            OptionKind.FilePath => value.ValueKind == JsonValueKind.String
+                && value.GetString() is { Length: <= 16_384 } path
+                && (path.Length == 0 || Path.IsPathFullyQualified(path)),
             _ => false,
         };
         // A message reads like "Volume: invalid integer value (range 0 to 100)." A missing bound

@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 
 namespace Companion.Launcher.Core;
@@ -84,7 +85,7 @@ public static class RomIdentity
     {
         CopierHeaderRule.Snes512 when bytes.Length % 8192 == 512 => 512,
         CopierHeaderRule.PcEngine512 when bytes.Length % (1024 * 128) == 512 => 512,
-        CopierHeaderRule.Ines16 when bytes.Length > 16 && bytes[0] == 'N' && bytes[1] == 'E' && bytes[2] == 'S' && bytes[3] == 0x1a => 16,
+        CopierHeaderRule.Ines16 when bytes.Length > 16 && bytes.StartsWith("NES\x1a"u8) => 16,
         _ => 0,
     };
 
@@ -98,7 +99,8 @@ public static class RomIdentity
     {
         // Starts at all ones and inverts at the end; empty input gives 00000000.
         uint value = 0xffffffff;
-        foreach (var item in data) value = Table[(value ^ item) & 0xff] ^ (value >> 8);
+        // A Span view: Mono cannot index or enumerate a ReadOnlySpan compiled for netstandard2.1.
+        foreach (var item in MemoryMarshal.CreateSpan(ref MemoryMarshal.GetReference(data), data.Length)) value = Table[(value ^ item) & 0xff] ^ (value >> 8);
         return ~value;
     }
 
