@@ -43,6 +43,12 @@ public static class ProcessGameRuntime
             // quoting.
             start.ArgumentList.Add(argument);
         }
+        // Mono ignores ArgumentList and splits Arguments by shell rules, so there each argument is
+        // quoted into Arguments instead.
+        if (Type.GetType("Mono.Runtime") is not null)
+        {
+            start.Arguments = string.Join(" ", start.ArgumentList.Select(argument => "\"" + argument.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""));
+        }
         if (plan.Environment is not null)
         {
             foreach (var (key, value) in plan.Environment)

@@ -54,15 +54,19 @@ public sealed class JsonSettingsStore(string path)
 
     public string FilePath => file.FilePath;
 
-    public static JsonDocument ReadJsonDocument(string path) =>
-        JsonDocument.Parse(File.ReadAllBytes(path), new JsonDocumentOptions { MaxDepth = 64 });
+    /// <summary>Parses from a stream: under Mono, System.Text.Json's span overloads are not callable from here.</summary>
+    public static JsonDocument ReadJsonDocument(string path)
+    {
+        using var stream = File.OpenRead(path);
+        return JsonDocument.Parse(stream, new JsonDocumentOptions { MaxDepth = 64 });
+    }
 
     public SettingsSnapshot Read()
     {
         var (bytes, revision) = file.Read();
         var values = new Dictionary<string, JsonElement>(StringComparer.Ordinal);
         if (bytes is null) return new SettingsSnapshot(values, revision);
-        using var document = JsonDocument.Parse(bytes, new JsonDocumentOptions { MaxDepth = 64 });
+        using var document = JsonDocument.Parse(new MemoryStream(bytes), new JsonDocumentOptions { MaxDepth = 64 });
         if (document.RootElement.ValueKind != JsonValueKind.Object)
             throw new InvalidDataException($"{FilePath} does not hold a JSON object.");
         foreach (var property in document.RootElement.EnumerateObject())
