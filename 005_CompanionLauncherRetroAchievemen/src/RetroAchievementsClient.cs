@@ -150,7 +150,8 @@ public sealed class RetroAchievementsClient : IDisposable
                 throw new RetroAchievementsException("RetroAchievements sent an unexpectedly large reply.");
 
             JsonDocument document;
-            try { document = JsonDocument.Parse(bytes); }
+            // Parsed from a stream: under Mono, System.Text.Json's span overloads are not callable from here.
+            try { document = JsonDocument.Parse(new MemoryStream(bytes)); }
             catch (JsonException exception)
             {
                 // For a body that is not JSON, only a 5xx status marks the failure as transient.
