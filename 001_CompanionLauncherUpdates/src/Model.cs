@@ -108,7 +108,7 @@ public sealed class UpdateSource
 		?? new Uri($"https://api.github.com/repos/{Owner}/{Repository}/releases?per_page=50");
 
 	/// <summary>Asset name for a platform and version, or null when unsupported.</summary>
-	public string AssetNameFor(string platform, SemanticVersion version)
+	public string AssetNameFor(string platform, ReleaseVersion version)
 	{
 		// Platforms without a declared pattern yield null, and callers must treat that as
 		// unsupported.
@@ -215,7 +215,7 @@ public sealed record UpdateAsset(string Name, Uri Url, long Size, string Sha256)
 /// <param name="ChecksumFile">Checksum file attached to the release.</param>
 /// <param name="Page">Human-readable release page.</param>
 public sealed record UpdateRelease(
-	SemanticVersion Version,
+	ReleaseVersion Version,
 	string Tag,
 	string Title,
 	string Notes,
@@ -234,7 +234,7 @@ public sealed record UpdateRelease(
 /// Installed version, or null for a first install.
 /// </param>
 /// <param name="Latest">Newest release, or null when there is none.</param>
-public sealed record UpdateCheck(SemanticVersion Current, UpdateRelease Latest)
+public sealed record UpdateCheck(ReleaseVersion Current, UpdateRelease Latest)
 {
 	/// <summary>True when there is something to install.</summary>
 	public bool IsNewer => Latest != null && (Current == null || Latest.Version > Current);
@@ -251,3 +251,48 @@ public sealed record UpdateProgress(string Phase, long Done, long Total)
 		? Math.Clamp((double)Done / Total, 0.0, 1.0)
 		: null;
 }
+
+/// <summary>What <see cref="IUpdatableGame.MigrateInstall"/> gets to carry an install across.</summary>
+/// <param name="OldDirectory">The install that is running now.</param>
+/// <param name="NewDirectory">The freshly unpacked release folder.</param>
+/// <param name="FromVersion">Running version, or null when it could not be read.</param>
+/// <param name="ToVersion">Version being installed.</param>
+/// <param name="DataDirectory">The game's update data folder, outside both installs.</param>
+/// <param name="Carried">Files the package carried, relative and with '/' separators.</param>
+/// <param name="Step">The install's step callback, for the hook to report its own steps.</param>
+public sealed record UpdateMigrationContext(
+	string OldDirectory,
+	string NewDirectory,
+	ReleaseVersion? FromVersion,
+	ReleaseVersion ToVersion,
+	string DataDirectory,
+	IReadOnlyList<string> Carried,
+	Action<string>? Step);
+
+public sealed class UpdateInstallOptions
+{
+	/// <summary>Called with the name of each step as the install reaches it.</summary>
+	public Action<string>? Step { get; init; }
+
+	/// <summary>Folders searched for shortcuts to retarget; null means <see cref="Shortcuts.DefaultDirectories"/>.</summary>
+	public IReadOnlyList<string>? ShortcutDirectories { get; init; }
+}
+
+/// <summary>A release installed beside the running one.</summary>
+/// <param name="Launcher">Full path of the new release's launcher.</param>
+/// <param name="Shortcuts">Shortcuts now pointing at the new release.</param>
+/// <param name="Warnings">Problems after the switch that did not undo it.</param>
+public sealed record UpdateInstallResult(
+	ReleaseVersion Version,
+	string OldDirectory,
+	string NewDirectory,
+	string Launcher,
+	IReadOnlyList<string> Carried,
+	IReadOnlyList<string> Shortcuts,
+	IReadOnlyList<string> Warnings);
+
+/// <summary>An update finished on this start, reported once.</summary>
+/// <param name="FromVersion">Version updated from, or "" when it was unknown.</param>
+/// <param name="OldDirectory">The folder that was updated from.</param>
+/// <param name="OldDirectoryExists">Whether that folder is still on disk.</param>
+public sealed record UpdateFinish(string Version, string FromVersion, string OldDirectory, bool OldDirectoryExists);

@@ -75,7 +75,7 @@ public static class UpdateInstaller
         }
 
         // Never install into a drive's root: its parent is the drive itself.
-        if (Path.GetDirectoryName(directory.TrimEnd(Path.DirectorySeparatorChar)) is null)
+        if (Path.GetDirectoryName(directory) is null)
             return "The launcher cannot update itself from a drive's root folder.";
 
         if (UpdateEnvironment.IsManagedByRecompLauncher(directory))
@@ -213,7 +213,7 @@ public static class UpdateInstaller
 
         // An unparsable current version leaves the migration without a from-version, and the
         // marker records "".
-        var from = SemanticVersion.TryParse(game.CurrentVersion, out var parsed) ? parsed : null;
+        var from = ReleaseVersion.TryParse(game.CurrentVersion, out var parsed) ? parsed : null;
 
         progress?.Report(new UpdateProgress("Unpacking", 0, 1));
         options.Step?.Invoke("unpack");

@@ -14,6 +14,28 @@ public sealed record UpdatePreferences(bool CheckOnStart, string? SkippedVersion
     /// <summary>The name on disk.</summary>
     public const string FileName = "updates.json";
 
+    /// <summary>
+    /// Read them. A missing, unreadable or malformed file gives the defaults, and a missing value
+    /// its default.
+    /// </summary>
+    public static UpdatePreferences Load(string directory, bool defaultCheckOnStart)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(File.ReadAllText(Path.Combine(directory, FileName)));
+            var root = document.RootElement;
+            return new(
+                root.TryGetProperty(nameof(CheckOnStart), out var check) && check.ValueKind is JsonValueKind.True or JsonValueKind.False
+                    ? check.GetBoolean() : defaultCheckOnStart,
+                root.TryGetProperty(nameof(SkippedVersion), out var skipped) && skipped.ValueKind == JsonValueKind.String
+                    ? skipped.GetString() : null);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException)
+        {
+            return new(defaultCheckOnStart, null);
+        }
+    }
+
     /// <summary>Write them, atomically.</summary>
     public void Save(string directory)
     {

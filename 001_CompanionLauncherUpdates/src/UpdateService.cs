@@ -28,7 +28,7 @@ public sealed class UpdateService : IDisposable
             ?? throw new ArgumentException("The game did not declare an update source.", nameof(game));
         Platform = platform;
         // An unparseable version becomes null, which later lets any release count as an update.
-        CurrentVersion = SemanticVersion.TryParse(game.CurrentVersion, out var v) ? v : null;
+        CurrentVersion = ReleaseVersion.TryParse(game.CurrentVersion, out var v) ? v : null;
         client = new UpdateClient(Source, handler);
         Preferences = UpdatePreferences.Load(game.UpdateDataDirectory, Source.CheckOnStartByDefault);
     }
@@ -44,7 +44,7 @@ public sealed class UpdateService : IDisposable
     public string? Platform { get; }
 
     /// <summary>The running build's version, or <c>null</c> for an unstamped one.</summary>
-    public SemanticVersion? CurrentVersion { get; }
+    public ReleaseVersion? CurrentVersion { get; }
 
     /// <summary>
     /// Changes only through SkipVersion and SetCheckOnStart, each of which saves to disk first.
@@ -102,11 +102,11 @@ public sealed class UpdateService : IDisposable
         // An unreadable skipped version skips nothing. Skipping 2.1.0 also silences 2.0.5, but not
         // 2.1.1.
         return skipped is not null
-            && SemanticVersion.TryParse(skipped, out var v)
+            && ReleaseVersion.TryParse(skipped, out var v)
             && release.Version <= v;
     }
 
-    public void SkipVersion(SemanticVersion version) =>
+    public void SkipVersion(ReleaseVersion version) =>
         Save(Preferences with { SkippedVersion = version.ToString() });
 
     public void SetCheckOnStart(bool enabled) =>

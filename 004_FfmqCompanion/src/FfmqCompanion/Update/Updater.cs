@@ -13,11 +13,3 @@ public sealed record FinishResult(
     string OldDirectory,
     IReadOnlyList<string> Kept,
     string? Message);
-
-public sealed class UpdateException : Exception
-{
-    /// <summary>
-    /// Passing a caught exception as inner keeps its stack trace; omit it when nothing was caught.
-    /// </summary>
-    public UpdateException(string message, Exception? inner = null) : base(message, inner) { }
-}

@@ -1,5 +1,7 @@
 using System.Text.RegularExpressions;
 
+namespace Companion.Launcher.Updates;
+
 /// <summary>
 /// A release version. A leading v is accepted and build metadata is ignored. Ordering follows semver 2.0:
 /// a pre-release sorts below the release it precedes, and identifiers that are all digits compare as numbers.
@@ -94,4 +96,6 @@ public sealed class ReleaseVersion : IComparable<ReleaseVersion>, IEquatable<Rel
 
 	public static bool operator >(ReleaseVersion a, ReleaseVersion b) => a.CompareTo(b) > 0;
 	public static bool operator <(ReleaseVersion a, ReleaseVersion b) => a.CompareTo(b) < 0;
+	public static bool operator >=(ReleaseVersion a, ReleaseVersion b) => a.CompareTo(b) >= 0;
+	public static bool operator <=(ReleaseVersion a, ReleaseVersion b) => a.CompareTo(b) <= 0;
 }
