@@ -27,7 +27,7 @@ public static class CompanionInputIni
             text.Append("device=").Append(profile.DeviceKey ?? "").Append('\n');
             text.Append("layout=").Append(diagram).Append('\n');
             // Auto prompts take the layout's own prompt set, unless the diagram itself is "auto".
-            text.Append("prompts=").Append(profile.Prompts == PromptSet.Auto
+            text.Append("prompts=").Append(profile.Prompts == PromptStyle.Auto
                 ? diagram == "auto" ? "auto" : ControllerLayouts.Get(diagram).Prompts.ToString().ToLowerInvariant()
                 : profile.Prompts.ToString().ToLowerInvariant()).Append('\n');
             foreach (var (name, stick) in new[] { ("left", profile.LeftStick), ("right", profile.RightStick) })

@@ -51,7 +51,7 @@ public static class ControllerDiagrams
         };
 
     private static IEnumerable<DiagramControl> Stick(AnalogStick stick, double cx, double cy, double r)
-        => new[] { C(stick == AnalogStick.Left ? PhysicalControl.LeftStick : PhysicalControl.RightStick, cx, cy, r, 0, r + 20) };
+        => new[] { C(stick == AnalogStick.Left ? PhysicalControl.LeftStickPress : PhysicalControl.RightStickPress, cx, cy, r, 0, r + 20) };
 
     /// <summary>
     /// Every rectangle ends above InsetBottom; the lowest is 72 + 36 = 108. Columns run 70–280,

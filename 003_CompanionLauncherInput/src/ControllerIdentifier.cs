@@ -63,7 +63,7 @@ public static class ControllerIdentifier
 
             return new ControllerIdentification(
                 known.layoutId,
-                known.note == SharedXboxIdNote ? IdentificationConfidence.Ambiguous : IdentificationConfidence.Known,
+                known.note == SharedXboxIdNote ? IdentificationConfidence.Ambiguous : IdentificationConfidence.Exact,
                 known.note);
         }
 

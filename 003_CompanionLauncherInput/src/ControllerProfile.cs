@@ -95,8 +95,8 @@ public sealed record ControllerProfile
 
     public string Name { get; init; } = "Default";
 
-    /// <summary>The device this profile belongs to ("" when it is shared).</summary>
-    public string DeviceKey { get; init; } = "";
+    /// <summary>The device this profile belongs to (null when it is shared).</summary>
+    public string? DeviceKey { get; init; }
 
     /// <summary>
     /// Which picture to draw: "auto" follows the controller family, a preset
@@ -106,7 +106,7 @@ public sealed record ControllerProfile
     public string Layout { get; init; } = "auto";
 
     /// <summary>The bundled front/back diagram to use when <see cref="Layout"/> is "custom".</summary>
-    public string CustomDiagramLayout { get; init; } = "";
+    public string? CustomDiagramLayout { get; init; }
 
     /// <summary>Prompt artwork and button names used on the device diagram.</summary>
     public PromptStyle Prompts { get; init; } = PromptStyle.Auto;
@@ -144,5 +144,5 @@ public sealed record ControllerProfile
 /// <summary>Which profile each connected player uses.</summary>
 public sealed record PlayerAssignment(
     int Seat,
-    string PreferredDeviceKey,
-    string ProfileId);
+    string? PreferredDeviceKey = null,
+    string? ProfileId = null);

@@ -270,7 +270,7 @@ public sealed class ControllerSession : IDraftExtension, IDisposable
         }
     }
 
-    public PromptStyle Prompts => Profile.Prompts == PromptStyle.Detected ? Layout.Prompts : Profile.Prompts;
+    public PromptStyle Prompts => Profile.Prompts == PromptStyle.Auto ? Layout.Prompts : Profile.Prompts;
 
     public ControllerDiagram Diagram => ControllerDiagrams.Get(Layout.DiagramId);
 
@@ -287,8 +287,7 @@ public sealed class ControllerSession : IDraftExtension, IDisposable
             {
                 return design;
             }
-            // Digital triggers come from the layout alone, and the d-pad is always assumed
-            // present.
+            // Digital triggers come from the layout alone.
             return new ControllerCapabilities(
                 design.LeftStick && device.LeftStick,
                 design.RightStick && device.RightStick,
@@ -299,11 +298,11 @@ public sealed class ControllerSession : IDraftExtension, IDisposable
                 design.Touchpad && device.Touchpad,
                 design.Paddles && device.Paddles,
                 design.StickPress && device.StickPress,
-                DPad: true);
+                design.LowerPaddles && device.LowerPaddles);
         }
     }
 
-    public string Label(PhysicalControl control) => Profile.Prompts == PromptStyle.Detected ? Layout.Label(control) : PromptSets.Label(Profile.Prompts, control);
+    public string Label(PhysicalControl control) => Profile.Prompts == PromptStyle.Auto ? Layout.Label(control) : PromptSets.Label(Profile.Prompts, control);
 
     // ---- Profile edits: every one lands in the draft, not on disk.
 
@@ -411,7 +410,7 @@ public sealed class ControllerSession : IDraftExtension, IDisposable
     // ---- Capture. Driven by Poll; the host performs the actual assignment when
     // Captured is raised.
 
-    public IReadOnlySet<PhysicalControl> Pressed => State?.Pressed(Profile.Triggers) is { } pressed
+    public ISet<PhysicalControl> Pressed => State?.Pressed(Profile.Triggers) is { } pressed
         ? pressed.ToHashSet()
         : new HashSet<PhysicalControl>();
 

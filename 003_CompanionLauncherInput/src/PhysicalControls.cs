@@ -192,7 +192,7 @@ public sealed record PadBinding(PhysicalControl Control, PhysicalControl? Modifi
     public static PadBinding Parse(string text)
     {
         // Empty pieces are dropped, so "south++east" gives two parts and "+" gives none.
-        var parts = text.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = text.Split('+').Select(part => part.Trim()).Where(part => part.Length > 0).ToArray();
         // Zero parts, more than two, or any unknown token are all reported as unknown. This lets
         // the TryParse calls below ignore their results.
         if (parts.Length is < 1 or > 2 || !parts.All(part => PhysicalControls.TryParse(part, out _)))

@@ -26,7 +26,7 @@ public sealed record ControllerLayout(
 public static class PromptSets
 {
     /// <summary>
-    /// Label indexes Sets[style] directly, so every style except Automatic needs an entry here or
+    /// Label indexes Sets[style] directly, so every style except Auto needs an entry here or
     /// the lookup throws. Controls left out of a set fall through to the shared arrow, stick and
     /// paddle labels.
     /// </summary>
@@ -72,8 +72,8 @@ public static class PromptSets
 
     public static string Label(PromptStyle style, PhysicalControl control)
     {
-        // Automatic has no set of its own and shows generic labels.
-        if (style == PromptStyle.Automatic)
+        // Auto has no set of its own and shows generic labels.
+        if (style == PromptStyle.Auto)
         {
             style = PromptStyle.Generic;
         }

@@ -35,6 +35,18 @@ public enum IdentificationConfidence
     Manual,
 }
 
+// Which button names and artwork prompts use. Auto follows the controller's layout.
+public enum PromptStyle
+{
+    Auto,
+    Xbox,
+    PlayStation,
+    Nintendo,
+    Snes,
+    Generic,
+    Symbols,
+}
+
 // Shapes a controller diagram is drawn from.
 public enum DiagramShapeKind
 {

@@ -56,7 +56,7 @@ public static class SnesRecompGamepadMap
     public static PadBinding ParseBinding(string text)
     {
         // Empty pieces are dropped, so "L1+" reads as plain L1.
-        var parts = text.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = text.Split('+').Select(part => part.Trim()).Where(part => part.Length > 0).ToArray();
         // Allows at most one modifier. Any name outside Names fails the whole token.
         if (parts.Length is < 1 or > 2 || parts.Any(part => !Names.ContainsKey(part)))
             throw new FormatException($"Unknown pad name: {text}");
@@ -76,7 +76,7 @@ public static class SnesRecompGamepadMap
     public static Dictionary<string, List<string>> Read(string controls, IReadOnlyList<string> actionIds)
     {
         if (actionIds.Count != 12) throw new ArgumentException("Twelve action IDs are required, in snesrecomp order.", nameof(actionIds));
-        var tokens = controls.Split(',', StringSplitOptions.TrimEntries);
+        var tokens = controls.Split(',').Select(token => token.Trim()).ToArray();
         if (tokens.Length != 12) throw new FormatException("[GamepadMap] Controls must list twelve pad buttons.");
         var result = new Dictionary<string, List<string>>(StringComparer.Ordinal);
         for (var index = 0; index < 12; index++)
