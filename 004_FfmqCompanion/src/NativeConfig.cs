@@ -101,7 +101,7 @@ public static class NativeConfig
             help, Choices: choices.Select(c => new ChoiceItem(c.Value, c.Label)).ToArray()));
 
     private static Field Bool(string id, string page, string label, string section, string key, bool fallback, string help) =>
-        new(section, key, new OptionDefinition(id, page, label, OptionKind.Bool, OptionValue.From(fallback), help));
+        new(section, key, new OptionDefinition(id, page, label, OptionKind.Boolean, OptionValue.From(fallback), help));
 
     /// <summary>
     /// The min and max become the option's allowed range, which validation applies when reading.
@@ -109,7 +109,7 @@ public static class NativeConfig
     private static Field Int(string id, string page, string label, string section, string key, int fallback,
         int min, int max, string help) =>
         new(section, key, new OptionDefinition(id, page, label, OptionKind.Integer, OptionValue.From(fallback),
-            help, Min: min, Max: max));
+            help, Minimum: min, Maximum: max));
 
     /// <summary>
     /// The config.ini options, with the widescreen shape and zoom slotted in after Widescreen and
@@ -119,11 +119,11 @@ public static class NativeConfig
     {
         get
         {
-            foreach (var field in Fields)
+            foreach (var entry in Fields)
             {
-                yield return field.Option;
+                yield return entry.Option;
                 // Right after the Widescreen toggle it belongs to, so it greys out with it.
-                if (field.Option.Id == "video.widescreen")
+                if (entry.Option.Id == "video.widescreen")
                 {
                     yield return WidescreenShape;
                     yield return WorldZoom;
@@ -207,7 +207,7 @@ public static class NativeConfig
                 // back as "4:3".
                 var text = field.Option.Kind switch
                 {
-                    OptionKind.Bool => BoolText(value.GetBoolean(), old),
+                    OptionKind.Boolean => BoolText(value.GetBoolean(), old),
                     OptionKind.Integer => value.GetInt32().ToString(CultureInfo.InvariantCulture),
                     _ => value.GetString()!,
                 };
@@ -271,11 +271,11 @@ public static class NativeConfig
 
     private static JsonElement? Parse(OptionDefinition option, string text) => option.Kind switch
     {
-        OptionKind.Bool when ParseBool(text) is { } value => OptionValue.From(value),
+        OptionKind.Boolean when ParseBool(text) is { } value => OptionValue.From(value),
         OptionKind.Integer when int.TryParse(text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var raw)
             && OptionValue.From(option.Id == "audio.volume" ? Math.Clamp(raw, 0, 100) : raw) is var integer
             && OptionValidation.ValidateValue(option, integer) == null => integer,
-        OptionKind.Bool or OptionKind.Integer => null,
+        OptionKind.Boolean or OptionKind.Integer => null,
         _ => NormalizeChoice(option, text) is { } normalized ? OptionValue.From(normalized) : null,
     };
 

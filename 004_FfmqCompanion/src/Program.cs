@@ -15,7 +15,12 @@ internal static class Program
             // A trailing "--game" with no value after it falls back to FFMQ_GAME_DIR; an empty or
             // blank result becomes null on the next line.
             string? gameDir = gameArg >= 0 && gameArg + 1 < args.Length ? args[gameArg + 1] : Environment.GetEnvironmentVariable("FFMQ_GAME_DIR");
-            var backend = new GameAdapter(null, string.IsNullOrWhiteSpace(gameDir) ? null : gameDir);
+            // FFMQ_RA_ENDPOINT points RetroAchievements at another server, such as a local stand-in.
+            string? raEndpoint = Environment.GetEnvironmentVariable("FFMQ_RA_ENDPOINT");
+            var backend = new GameAdapter(null, string.IsNullOrWhiteSpace(gameDir) ? null : gameDir)
+            {
+                RaEndpoint = string.IsNullOrWhiteSpace(raEndpoint) ? null : new Uri(raEndpoint),
+            };
 
             // --check reports what the launcher sees and exits, for scripted use where a dialog would block.
             if (args.Contains("--check"))

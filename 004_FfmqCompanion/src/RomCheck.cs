@@ -25,4 +25,45 @@ public static partial class RomCheck
     private static readonly object Gate = new();
 
     public sealed record Result(Kind Kind, string Message, RomIdentityResult Identity);
+
+    /// <summary>
+    /// Hashes the file past any SNES copier header. Identity is null for Missing and Unreadable.
+    /// </summary>
+    public static Result Check(string path)
+    {
+        if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
+        {
+            return new Result(Kind.Missing, string.IsNullOrWhiteSpace(path)
+                ? $"Choose your own {FileName} on the Game page."
+                : $"There is no ROM at {path}. Choose your own {FileName} on the Game page.", null);
+        }
+
+        try
+        {
+            // The path with the file's size and write time, so a file replaced at the same path is checked again.
+            var file = new FileInfo(path);
+            string key = $"{file.FullName}|{file.Length}|{file.LastWriteTimeUtc.Ticks}";
+            lock (Gate)
+            {
+                if (cache is { } hit && hit.Path == key) return hit.Result;
+            }
+
+            var identity = RomIdentity.Compute(path, CopierHeaderRule.Snes512);
+            var result = identity.Sha256 == Rev1Sha256
+                ? new Result(Kind.Rev1, "Your ROM is Final Fantasy - Mystic Quest (USA) (Rev 1), the one this port needs.", identity)
+                : identity.Sha256 == V10Sha256
+                    ? new Result(Kind.V10, "This is the first 1992 printing (v1.0) of Final Fantasy - Mystic Quest, which does not work with this port. Use the (USA) (Rev 1) ROM.", identity)
+                    : new Result(Kind.Other, $"This file is not Final Fantasy - Mystic Quest (USA) (Rev 1). Its SHA-256 is {identity.Sha256}. Use a clean, unpatched dump.", identity);
+            lock (Gate)
+            {
+                cache = (key, result);
+            }
+            return result;
+        }
+        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        {
+            // Not remembered, so the next check reads the file again.
+            return new Result(Kind.Unreadable, "Cannot read your ROM: " + error.Message, null);
+        }
+    }
 }

@@ -182,7 +182,7 @@ internal static class UpdateFeature
 				{
 					controller.Apply();
 					// Not public, so it is looked up by name.
-					System.Reflection.MethodInfo? revert = typeof(LauncherForm).GetMethod("Revert", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, Type.EmptyTypes);
+					System.Reflection.MethodInfo? revert = typeof(LauncherForm).GetMethod("Revert", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null);
 					try
 					{
 						revert?.Invoke(form, null);

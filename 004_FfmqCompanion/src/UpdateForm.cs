@@ -280,7 +280,7 @@ internal sealed class UpdateForm : Form
         summary.Text = "Checking GitHub for a newer build…";
         summary.ForeColor = Muted;
         // Show stores the result first, so the Report below reads the fresh result.
-        Show(await UpdateService.CheckAsync(installDirectory, cancellationToken: token));
+        Show(await UpdateService.CheckAsync(installDirectory, cancel: token));
         Report(result.IsNewer
             ? "Read what's new, then press Update. The launcher restarts when it is done."
             : "Nothing to do. You can close this window.");
@@ -319,7 +319,7 @@ internal sealed class UpdateForm : Form
                     : $"{value.Phase}…");
             });
             InstallResult installed = await UpdateService.DownloadAndInstallAsync(
-                installDirectory, latest, reporter, cancellationToken: token);
+                installDirectory, latest, reporter, cancel: token);
             InstalledLauncher = Path.Combine(installed.NewDirectory, "final-fantasy-mystic-quest.Companion.exe");
             progress.Value = 100;
             string warning = installed.Warnings.Count == 0 ? "" : " " + string.Join(" ", installed.Warnings);

@@ -966,5 +966,9 @@ public static partial class UpdateService
             void Resolve(IntPtr hwnd,int flags);
             void SetPath([MarshalAs(UnmanagedType.LPWStr)] string file);
         }
+
+        // The shell's link object (CLSID_ShellLink), created through COM.
+        [ComImport,Guid("00021401-0000-0000-C000-000000000046")]
+        class ShellLink {}
     }
 }

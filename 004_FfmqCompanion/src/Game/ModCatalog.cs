@@ -135,6 +135,7 @@ public sealed class ModCatalog
                 ? wanted
                 : versions[^1];
             var manifest = Path.Combine(packageFolder, version, "manifest.toml");
+            var entries = considered.Count;
 
             try
             {
@@ -155,8 +156,12 @@ public sealed class ModCatalog
                 (exception is IOException or InvalidDataException or UnauthorizedAccessException or DecoderFallbackException)
             {
                 // An unreadable package still leaves an entry, so it changes the fingerprint and
-                // shows in Warnings. Exceptions of other types propagate out of Load.
-                considered.Add(idName + "/" + version + ":unreadable");
+                // shows in Warnings. A manifest that was read but not understood keeps its hash
+                // entry, as CurrentFingerprint gives it. Exceptions of other types propagate out of Load.
+                if (considered.Count == entries)
+                {
+                    considered.Add(idName + "/" + version + ":unreadable");
+                }
                 warnings.Add($"{idName} {version} could not be read ({exception.Message})");
             }
         }
@@ -1026,7 +1031,7 @@ public sealed class ModCatalog
     /// ["a/b", "c/d"].
     /// </summary>
     private static IReadOnlyList<string> List(string value) =>
-        value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        value.Split(',').Select(item => item.Trim()).Where(item => item.Length > 0).ToArray();
 
     /// <summary>
     /// An id has 1 to 96 characters from a-z, 0-9, '_', '-' and '.', and neither starts nor ends
@@ -1069,7 +1074,7 @@ public sealed class ModCatalog
             throw new InvalidDataException(Path.GetFileName(path) + " is too large.");
         }
         var bytes = new byte[checked((int)stream.Length)];
-        stream.ReadExactly(bytes);
+        stream.ReadExactly(bytes, 0, bytes.Length);
         return bytes;
     }
 

@@ -317,7 +317,7 @@ public static class MusicPack
         if (result.ExitCode != 0)
             throw new InvalidOperationException(
                 lines.Count > 0
-                    ? string.Join(" ", lines.TakeLast(3))
+                    ? string.Join(" ", Enumerable.TakeLast(lines, 3))
                     : $"The music importer stopped (exit code {result.ExitCode}).");
         if (lines.Count > 0)
             context.Progress?.Report(new OperationProgress(lines[^1]));

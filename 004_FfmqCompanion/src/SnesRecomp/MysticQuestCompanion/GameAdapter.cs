@@ -195,7 +195,9 @@ public sealed class GameAdapter : JsonGameAdapterBase, IRetroAchievementsGame, I
         var stored = base.ReadSettings(profile);
 
         var values = new Dictionary<string, JsonElement>(StringComparer.Ordinal);
-        string folder = Text(stored.Values, FolderId) ?? StartupFolder;
+        // A stored package root reads as its build folder once that holds the game, as FindGameFolder maps it;
+        // read as stored, it made Program's Activated handler restart the launcher on every start.
+        string folder = Text(stored.Values, FolderId) is { } saved ? SetupPack.GameFolder(saved) : StartupFolder;
         values[FolderId] = OptionValue.From(folder);
         values[RomId] = OptionValue.From(Text(stored.Values, RomId) ?? DefaultRom(folder));
         // Any stored mode other than "toolkit", including a missing or misspelled one, reads as
@@ -610,14 +612,15 @@ public sealed class GameAdapter : JsonGameAdapterBase, IRetroAchievementsGame, I
     /// </summary>
     public IEnumerable<string> Sdl3SearchDirectories => Usable(StartupFolder) ? new[] { StartupFolder } : Array.Empty<string>();
 
+    // ExportToRuntime writes only the default profile's map and its left-stick deadzone.
     public ControllerRuntimeFeatures RuntimeFeatures => new(
-        SupportsManagedControllerEvents: false,
-        SupportsInitialControllerState: true,
-        SupportsControllerIdentity: false,
-        SupportsSaveStateButtons: false,
-        SupportsInputChanges: false,
-        SupportsHotReload: false,
-        SupportsManagedRumbleFrame: false);
+        Vibration: false,
+        StickShaping: true,
+        StickInversion: false,
+        Sensitivity: false,
+        SwapSticks: false,
+        TriggerDeadzone: false,
+        PerDeviceProfiles: false);
 
     public ControllerConfiguration ImportExisting(ProfileDescriptor profile)
     {

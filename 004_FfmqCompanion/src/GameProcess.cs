@@ -1,0 +1,36 @@
+using System.Diagnostics;
+
+/// <summary>
+/// The game's executable, and whether a copy of it is running from a given folder.
+/// </summary>
+public static class GameProcess
+{
+    public const string Executable = "FinalFantasyMysticQuestSNESRecomp.exe";
+
+    public static bool IsRunning(string folder) => RunningImage.IsRunning(Path.Combine(folder, Executable));
+}
+
+/// <summary>
+/// Whether a process runs from an exact image path. A process whose image cannot be read (another
+/// user's, or one that has just exited) does not count.
+/// </summary>
+public static class RunningImage
+{
+    public static bool IsRunning(string image)
+    {
+        string full = Path.GetFullPath(image);
+        foreach (Process process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(full)))
+        {
+            using (process)
+            {
+                try
+                {
+                    // Compared without case, as Windows paths are.
+                    if (string.Equals(process.MainModule?.FileName, full, StringComparison.OrdinalIgnoreCase)) return true;
+                }
+                catch (Exception error) when (error is System.ComponentModel.Win32Exception or InvalidOperationException or NotSupportedException) { }
+            }
+        }
+        return false;
+    }
+}
