@@ -263,6 +263,16 @@ public sealed class GameModuleTests : IDisposable
             File.ReadAllText(Path.Combine(folder, "config.ini")));
         Assert.Equal(0.25, adapter.ImportExisting(GameAdapter.Original)!.DefaultProfile.LeftStick.InnerDeadzone, 3);
 
+        // A running game (a script image, seen through its interpreter) refuses the export.
+        File.WriteAllText(Path.Combine(folder, Exe), "#!/bin/sh\nsleep 30\n");
+        using (var running = ProcessGameRuntime.Start(new LaunchPlan(Path.Combine(folder, Exe), folder, [])))
+        {
+            Thread.Sleep(300);
+            Assert.Contains("Close the game",
+                Assert.Throws<InvalidOperationException>(() => adapter.ExportToRuntime(GameAdapter.Original, configuration)).Message);
+            running.Stop();
+        }
+
         File.Delete(Path.Combine(folder, "config.ini"));
         Assert.Contains("Start the game once",
             Assert.Throws<InvalidOperationException>(() => adapter.ExportToRuntime(GameAdapter.Original, configuration)).Message);

@@ -31,6 +31,19 @@ public static class RunningImage
                 catch (Exception error) when (error is System.ComponentModel.Win32Exception or InvalidOperationException or NotSupportedException) { }
             }
         }
+        // On Linux a script image runs under its interpreter, so the image is its first or second argument.
+        if (OperatingSystem.IsLinux())
+        {
+            foreach (string directory in Directory.EnumerateDirectories("/proc"))
+            {
+                try
+                {
+                    string[] arguments = File.ReadAllText(Path.Combine(directory, "cmdline")).Split('\0');
+                    if (arguments.Take(2).Contains(full, StringComparer.Ordinal)) return true;
+                }
+                catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
+            }
+        }
         return false;
     }
 }
