@@ -8,6 +8,7 @@ namespace Companion.Tests;
 /// <summary>
 /// The launcher window, shown under Xvfb and driven through its own controls.
 /// </summary>
+[Collection("Window")]
 public sealed class WindowTests : IDisposable
 {
     private static readonly ProfileDescriptor Profile = new("main", "Main", "standard");
