@@ -250,7 +250,7 @@ internal sealed class ControllerDiagramView : Control
             var isHover = hover == item.Control;
             // Pressed wins over hover, hover over idle.
             var fillColor = isPressed ? palette.Accent : isHover ? Blend(palette.Surface, palette.Text, 0.18f) : Blend(palette.Surface, palette.Text, 0.06f);
-            if (item.Control is PhysicalControl.LeftBumper or PhysicalControl.RightBumper)
+            if (item.Control is PhysicalControl.LeftShoulder or PhysicalControl.RightShoulder)
             {
                 // Bumpers keep a darker face of their own.
                 fillColor = isPressed ? palette.Accent : Blend(palette.Surface, Color.Black, 0.20f);
@@ -291,13 +291,13 @@ internal sealed class ControllerDiagramView : Control
             var ink = isPressed ? palette.Rail : palette.Text;
             var labelSize = item.LabelSize;
             // Mark each face in its brand button colour.
-            if (layout.Prompts == PromptStyle.Symbols && item.Control is >= PhysicalControl.FaceUp and <= PhysicalControl.FaceLeft && !isPressed)
+            if (layout.Prompts == PromptStyle.Xbox && item.Control is >= PhysicalControl.South and <= PhysicalControl.North && !isPressed)
             {
                 ink = item.Control switch
                 {
-                    PhysicalControl.FaceUp => Color.FromArgb(240, 200, 80),
-                    PhysicalControl.FaceRight => Color.FromArgb(240, 110, 110),
-                    PhysicalControl.FaceDown => Color.FromArgb(110, 200, 130),
+                    PhysicalControl.North => Color.FromArgb(240, 200, 80),
+                    PhysicalControl.East => Color.FromArgb(240, 110, 110),
+                    PhysicalControl.South => Color.FromArgb(110, 200, 130),
                     _ => Color.FromArgb(120, 160, 255),
                 };
             }

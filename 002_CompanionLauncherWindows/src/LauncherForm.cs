@@ -88,6 +88,18 @@ public sealed partial class LauncherForm : Form
             AddPage(section.Key, OptionsPage(section));
         if (definition.HasAchievements)
             AddPage("Achievements", AchievementsPage());
+        if (controller.Adapter is IControllerAwareGame padGame && this.backend is not null)
+            AddControllersPage(padGame);
+        if (controller.Adapter is IGamePresets presets)
+            AddPresetsPage(presets);
+        if (controller.Adapter is IGameTools tools)
+            AddToolsPage(tools);
+        if (controller.Adapter is IGameSaves saves)
+            AddSavesPage(saves);
+        if (controller.Adapter is IGameDiagnostics diagnostics)
+            AddDiagnosticsPage(diagnostics);
+        if (this.achievements is { } service)
+            AddAchievementsPage(service);
         if (pages.Count > 0)
             ShowPage(0);
         ShowValues();
@@ -333,8 +345,8 @@ public sealed partial class LauncherForm : Form
     {
         try
         {
-            // The window does not wait for the game; disposing lets go of the process, not the game.
-            using var game = ProcessGameRuntime.Start(controller.BuildLaunchPlan());
+            // The window does not wait for the game.
+            Launch(controller.BuildLaunchPlan());
             Report($"{controller.Definition.Title} started.", false);
         }
         catch (Exception exception) when (exception is InvalidOperationException or NotSupportedException or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)

@@ -44,7 +44,6 @@ public enum PromptStyle
     Nintendo,
     Snes,
     Generic,
-    Symbols,
 }
 
 // Shapes a controller diagram is drawn from.
