@@ -431,8 +431,8 @@ public static partial class UpdateService
             written.Add(rel);
         }
         // SetupMarker is required here, so an installed update is always recognized by
-        // IsInstalledRelease afterwards.
-        string[] required={EngineName,LauncherName,"final-fantasy-mystic-quest.Companion.dll",SetupMarker};
+        // IsInstalledRelease afterwards. The net48 launcher is one .exe, with no separate .dll.
+        string[] required={EngineName,LauncherName,SetupMarker};
         foreach(string r in required) if(!seen.Contains(r)) throw new UpdateException("The package is missing "+r+". It was refused.");
         // Nothing is written until every entry has passed the checks above.
         foreach(ZipArchiveEntry entry in archive.Entries)
