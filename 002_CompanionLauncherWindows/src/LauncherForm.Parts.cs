@@ -90,7 +90,7 @@ public sealed partial class LauncherForm
             {
                 // A report that arrives once the tool has ended would hide how it ended.
                 if (!ended)
-                    Report(last = report.Fraction is { } fraction ? $"{report.Detail} ({fraction:P0})" : report.Detail, false);
+                    Report(last = Describe(report), false);
             });
             await tool.RunAsync(new LauncherToolContext(controller.Profile, controller.Snapshot.Values, this, progress, CancellationToken.None));
             Revert();

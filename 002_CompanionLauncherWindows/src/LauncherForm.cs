@@ -308,6 +308,10 @@ public sealed partial class LauncherForm : Form
         status.ForeColor = error ? palette.Error : palette.Success;
     }
 
+    /// <summary>A progress report as the status line shows it: its detail, and its fraction when it has one.</summary>
+    private static string Describe(OperationProgress progress) =>
+        progress.Fraction is { } fraction ? $"{progress.Detail} ({fraction:P0})" : progress.Detail;
+
     private void Apply()
     {
         try
@@ -360,7 +364,7 @@ public sealed partial class LauncherForm : Form
         button.Enabled = false;
         try
         {
-            await controller.SetupAsync(new Progress<OperationProgress>(progress => Report(progress.Fraction is { } fraction ? $"{progress.Detail} ({fraction:P0})" : progress.Detail, false)), CancellationToken.None);
+            await controller.SetupAsync(new Progress<OperationProgress>(progress => Report(Describe(progress), false)), CancellationToken.None);
             Revert();
             Report("Setup finished.", false);
         }

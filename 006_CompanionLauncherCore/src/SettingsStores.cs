@@ -50,6 +50,8 @@ public sealed class NativeFileStore(string path)
 /// <summary>A profile's settings.json: one JSON object of stored values, nothing filled in.</summary>
 public sealed class JsonSettingsStore(string path)
 {
+    private static readonly JsonDocumentOptions Options = new() { MaxDepth = 64 };
+
     private readonly NativeFileStore file = new(path);
 
     public string FilePath => file.FilePath;
@@ -58,7 +60,7 @@ public sealed class JsonSettingsStore(string path)
     public static JsonDocument ReadJsonDocument(string path)
     {
         using var stream = File.OpenRead(path);
-        return JsonDocument.Parse(stream, new JsonDocumentOptions { MaxDepth = 64 });
+        return JsonDocument.Parse(stream, Options);
     }
 
     public SettingsSnapshot Read()
@@ -66,7 +68,7 @@ public sealed class JsonSettingsStore(string path)
         var (bytes, revision) = file.Read();
         var values = new Dictionary<string, JsonElement>(StringComparer.Ordinal);
         if (bytes is null) return new SettingsSnapshot(values, revision);
-        using var document = JsonDocument.Parse(new MemoryStream(bytes), new JsonDocumentOptions { MaxDepth = 64 });
+        using var document = JsonDocument.Parse(new MemoryStream(bytes), Options);
         if (document.RootElement.ValueKind != JsonValueKind.Object)
             throw new InvalidDataException($"{FilePath} does not hold a JSON object.");
         foreach (var property in document.RootElement.EnumerateObject())
