@@ -31,7 +31,7 @@ public sealed class CoreTests : IDisposable
         OptionValidation.ValidateDefinition(definition, [Profile]);
         var good = definition.Options.ToDictionary(option => option.Id, option => option.DefaultValue);
         Assert.Empty(OptionValidation.Validate(definition, good));
-        Assert.Empty(OptionValidation.Validate(definition, new Dictionary<string, JsonElement>(good) { ["folder"] = OptionValue.From(root) }));
+        Assert.Empty(OptionValidation.Validate(definition, new Dictionary<string, JsonElement>(good) { ["folder"] = OptionValue.From("relative/path") }));
 
         var bad = new Dictionary<string, JsonElement>
         {
@@ -39,7 +39,7 @@ public sealed class CoreTests : IDisposable
             ["volume"] = OptionValue.From(11),
             ["mode"] = OptionValue.From("b"),
             ["name"] = OptionValue.From(new string('x', 16_385)),
-            ["folder"] = OptionValue.From("relative/path"),
+            ["folder"] = OptionValue.From(3),
         };
         Assert.Equal(
             ["flag: invalid boolean value.", "volume: invalid integer value (range 0 to 10).", "mode: invalid choice value.",

@@ -3,6 +3,10 @@ using Companion.Launcher.Core;
 using Companion.Launcher.Windows;
 using Xunit;
 
+// Some tests change process-wide state (PATH, environment variables, the console), so no two tests
+// run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Companion.Tests;
 
 /// <summary>
@@ -43,6 +47,9 @@ public sealed class WindowTests : IDisposable
             File.Exists(values["game.exe"].GetString())
                 ? new(true, "Ready to play.")
                 : new(false, "Choose the game executable, then Apply.");
+
+        public override IReadOnlyList<string> ValidateCustom(ProfileDescriptor profile, IReadOnlyDictionary<string, JsonElement> values) =>
+            values["game.exe"].GetString() is { Length: > 0 } path && !Path.IsPathRooted(path) ? ["Game executable: enter its full path."] : [];
 
         public override LaunchPlan BuildLaunchPlan(ProfileDescriptor profile, IReadOnlyDictionary<string, JsonElement> values, bool resume) =>
             new(values["game.exe"].GetString()!, DataRoot, ["--volume", values["audio.volume"].GetRawText()]);
@@ -98,10 +105,10 @@ public sealed class WindowTests : IDisposable
         var controller = new LauncherController(game);
         using var form = Open(controller);
 
-        // A path must be full: the option's own rule stops the apply.
+        // A path must be full: the game's own rule stops the apply, with its one message.
         Field<TextBox>(form, "game.exe").Text = "game.sh";
         Click(form, "Apply");
-        Assert.Equal("Game executable: invalid filepath value.", Shown(form, "Status"));
+        Assert.Equal("Game executable: enter its full path.", Shown(form, "Status"));
         Assert.False(File.Exists(game.SettingsFile));
         Assert.True(controller.HasChanges);
 

@@ -39,12 +39,9 @@ public static class OptionValidation
             OptionKind.Choice => value.ValueKind == JsonValueKind.String
                 && option.Choices is { Count: > 0 }
                 && option.Choices.Any(choice => choice.Value == value.GetString()),
-            OptionKind.Text => value.ValueKind == JsonValueKind.String
+            // A path is a string value; whether it must be full is the game's own rule.
+            OptionKind.Text or OptionKind.FilePath => value.ValueKind == JsonValueKind.String
                 && (value.GetString()?.Length ?? 0) <= 16_384,
-            // "" while no path is set; otherwise a full path.
-            OptionKind.FilePath => value.ValueKind == JsonValueKind.String
-                && value.GetString() is { Length: <= 16_384 } path
-                && (path.Length == 0 || Path.IsPathFullyQualified(path)),
             _ => false,
         };
         // A message reads like "Volume: invalid integer value (range 0 to 100)." A missing bound
