@@ -9,6 +9,7 @@ using Companion.Launcher.Core;
 using game::Game;
 using game::SnesRecomp.MysticQuestCompanion;
 using Xunit;
+using static Companion.Tests.PartsPageTests;
 using NativeConfig = game::NativeConfig;
 using RomCheck = game::RomCheck;
 using SetupPack = game::SetupPack;
@@ -190,6 +191,7 @@ public sealed class GameModuleTests : IDisposable
         Assert.Contains(problems, problem => problem.StartsWith("Window size: invalid integer value", StringComparison.Ordinal));
         Assert.Contains("Battle rewards needs Battle speed on.", problems);
         Assert.Contains("Your ROM: enter the full path of your (USA) (Rev 1) ROM.", problems);
+        Assert.DoesNotContain(problems, problem => problem.StartsWith("Your ROM: invalid", StringComparison.Ordinal));
         Assert.Equal(before, Directory.GetFiles(root, "*", SearchOption.AllDirectories).ToDictionary(path => path, File.ReadAllText));
 
         // A speed off the 1 + 3n grid is refused while its feature is on.
@@ -347,5 +349,54 @@ public sealed class GameModuleTests : IDisposable
         File.Delete(Path.Combine(folder, "config.ini"));
         Assert.Contains("Start the game once",
             Assert.Throws<InvalidOperationException>(() => NativeConfig.Plan(folder, before, after)).Message);
+    }
+
+    /// <summary>
+    /// The module in the launcher window. Every window is made on the one thread of the window tests'
+    /// collection, which holds no async test.
+    /// </summary>
+    [Collection("Window")]
+    public sealed class InTheWindow : IDisposable
+    {
+        private readonly GameModuleTests module = new();
+
+        public void Dispose() => module.Dispose();
+
+        [Fact]
+        public void WindowAppliesAgainAfterAControllersApply()
+        {
+            var folder = module.MakeGame("game");
+            using var form = Open(new GameAdapter(module.Data, folder), "Controllers");
+            // One player and no profile for each pad: neither part is offered.
+            Assert.False(Find<ComboBox>(form, "Seat").Visible);
+            Assert.False(Find<Button>(form, "Rename").Visible);
+
+            Find<NumericUpDown>(form, "Left stick deadzone %").Value = 20;
+            Click(form, "Apply");
+            Assert.Equal("Settings applied.", Shown(form, "Status"));
+            Find<NumericUpDown>(form, "video.scale").Value = 4;
+            Click(form, "Apply");
+            Assert.Equal("Settings applied.", Shown(form, "Status"));
+            var ini = File.ReadAllText(Path.Combine(folder, "config.ini"));
+            Assert.Contains("WindowScale = 4 ; window size\n", ini);
+            Assert.Contains("DeadzoneP1 = 20\n", ini);
+        }
+
+        [Fact]
+        public void MusicGuideOpensThroughXdgOpen()
+        {
+            var folder = module.MakeGame("game");
+            using var form = Open(new GameAdapter(module.Data, folder), "Tools");
+            Click(form, "Read the music guide");
+            Until(() => Shown(form, "Status") == "music\\README.txt is not in the game folder.");
+
+            var guide = Path.Combine(folder, "music", "README.txt");
+            Write(guide, "Where to find packs.");
+            WithXdgOpen(module.root, record =>
+            {
+                Click(form, "Read the music guide");
+                Until(() => File.Exists(record) && File.ReadAllText(record) == guide);
+            });
+        }
     }
 }

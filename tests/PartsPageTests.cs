@@ -62,7 +62,7 @@ public sealed class PartsPageTests : IDisposable
             new("Sample Quest", null, "0123456789abcdef0123456789abcdef");
     }
 
-    private static LauncherForm Open(IGameAdapter game, string? page = null)
+    internal static LauncherForm Open(IGameAdapter game, string? page = null)
     {
         var form = new LauncherForm(new LauncherController(game));
         form.Show();
@@ -75,19 +75,19 @@ public sealed class PartsPageTests : IDisposable
     private static IEnumerable<Control> All(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
 
-    private static T Find<T>(Form form, string name) where T : Control =>
+    internal static T Find<T>(Form form, string name) where T : Control =>
         All(form).OfType<T>().Single(control => control.AccessibleName == name || control.Name == name);
 
-    private static void Click(Form form, string name)
+    internal static void Click(Form form, string name)
     {
         Find<Button>(form, name).PerformClick();
         Application.DoEvents();
     }
 
-    private static string Shown(Form form, string name) => Find<Label>(form, name).Text;
+    internal static string Shown(Form form, string name) => Find<Label>(form, name).Text;
 
     /// <summary>Pumps the window's messages until the condition holds, for up to ten seconds.</summary>
-    private static void Until(Func<bool> condition)
+    internal static void Until(Func<bool> condition)
     {
         for (var wait = 0; wait < 400 && !condition(); wait++)
         {
@@ -97,8 +97,11 @@ public sealed class PartsPageTests : IDisposable
         Assert.True(condition());
     }
 
-    /// <summary>Answers the next message box by pressing its button with that text.</summary>
-    private static void Answer(string answer)
+    /// <summary>
+    /// Answers the next message box by pressing its button with that text; a file dialog gets the
+    /// path typed as its file name first.
+    /// </summary>
+    private static void Answer(string answer, string? path = null)
     {
         var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += (_, _) =>
@@ -108,6 +111,8 @@ public sealed class PartsPageTests : IDisposable
             if (button is null)
                 return;
             timer.Dispose();
+            if (path is not null)
+                All(button.FindForm()!).OfType<ComboBox>().First(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
             button.PerformClick();
         };
         timer.Start();
@@ -197,6 +202,48 @@ public sealed class PartsPageTests : IDisposable
     }
 
     [Fact]
+    public void SaveBackupsExportAndImportVerifiedBackups()
+    {
+        var game = new PartsGame(root);
+        var save = Path.Combine(game.Saves, "slot1.sav");
+        Directory.CreateDirectory(game.Saves);
+        File.WriteAllText(save, "first");
+        using var form = Open(game, "Save backups");
+        var list = Find<ListBox>(form, "Save backups");
+
+        // Play's backup shows at once.
+        Click(form, "Play");
+        Assert.Single(list.Items);
+        var exported = Path.Combine(root, "exported.zip");
+        list.SelectedIndex = 0;
+        Answer("Save", exported);
+        Click(form, "Export");
+        Assert.Equal($"Exported {SaveBackups.List(game.Backups)[0].Name} to {exported}.", Shown(form, "Status"));
+
+        File.WriteAllText(save, "second");
+        Answer("Open", exported);
+        Answer("Yes");
+        Click(form, "Import");
+        Assert.Equal("first", File.ReadAllText(save));
+        Assert.StartsWith("Restored exported.zip. The saves it replaced are in manual-", Shown(form, "Status"));
+        Assert.Equal(2, list.Items.Count);
+
+        // A damaged file is refused with nothing written, not even a safety backup.
+        using (var archive = System.IO.Compression.ZipFile.Open(exported, System.IO.Compression.ZipArchiveMode.Update))
+        {
+            archive.GetEntry("000/slot1.sav")!.Delete();
+            using var writer = new StreamWriter(archive.CreateEntry("000/slot1.sav").Open());
+            writer.Write("tampered");
+        }
+        Answer("Open", exported);
+        Answer("Yes");
+        Click(form, "Import");
+        Assert.Equal("This backup is damaged; nothing was restored.", Shown(form, "Status"));
+        Assert.Equal("first", File.ReadAllText(save));
+        Assert.Equal(2, list.Items.Count);
+    }
+
+    [Fact]
     public void PlayBacksUpTheSavesAndRunsThePlanThroughTheLaunchService()
     {
         var game = new PartsGame(root);
@@ -227,8 +274,25 @@ public sealed class PartsPageTests : IDisposable
         Click(form, "Open the log folder");
         Assert.Equal($"There are no logs yet: {game.Logs} does not exist.", Shown(form, "Status"));
 
-        // A stand-in xdg-open records the folder it is asked to open.
         Directory.CreateDirectory(game.Logs);
+        WithXdgOpen(root, record =>
+        {
+            Click(form, "Open the log folder");
+            Until(() => File.Exists(record) && File.ReadAllText(record) == game.Logs);
+
+            // Without one the window reports it.
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "empty"));
+            Click(form, "Open the log folder");
+            Assert.StartsWith("The folder could not be opened", Shown(form, "Status"));
+        });
+    }
+
+    /// <summary>
+    /// Runs the test with a stand-in xdg-open first on PATH, which writes what it is asked to open
+    /// into the file the test is given.
+    /// </summary>
+    internal static void WithXdgOpen(string root, Action<string> test)
+    {
         var bin = Directory.CreateDirectory(Path.Combine(root, "bin")).FullName;
         var record = Path.Combine(root, "opened.txt");
         File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\nprintf '%s' \"$1\" > '{record}'\n");
@@ -237,13 +301,7 @@ public sealed class PartsPageTests : IDisposable
         try
         {
             Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
-            Click(form, "Open the log folder");
-            Until(() => File.Exists(record) && File.ReadAllText(record) == game.Logs);
-
-            // Without one the window reports it.
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "empty"));
-            Click(form, "Open the log folder");
-            Assert.StartsWith("The folder could not be opened", Shown(form, "Status"));
+            test(record);
         }
         finally
         {

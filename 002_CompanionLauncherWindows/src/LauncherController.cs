@@ -14,7 +14,7 @@ public sealed class LauncherController
     public LauncherController(IGameAdapter adapter)
     {
         Adapter = adapter;
-        // The window edits the first profile; the definition has been checked to hold at least one.
+        // The window starts on the first profile; the definition has been checked to hold at least one.
         Profile = adapter.Profiles[0];
         Read();
     }
@@ -23,7 +23,7 @@ public sealed class LauncherController
 
     public GameDefinition Definition => Adapter.Definition;
 
-    public ProfileDescriptor Profile { get; }
+    public ProfileDescriptor Profile { get; private set; }
 
     /// <summary>
     /// The values last read or applied. Options the adapter did not return hold their defaults, so
@@ -47,8 +47,9 @@ public sealed class LauncherController
     public void SetOption(string id, JsonElement value) => draft[id] = value;
 
     /// <summary>
-    /// Validates the draft and every extension, writes the settings against the snapshot's revision
-    /// and re-reads them, then applies the extensions that changed. Throws
+    /// Validates the draft and every extension, writes the settings against the snapshot's revision,
+    /// applies the extensions that changed, then re-reads the settings, so files an extension
+    /// writes too are part of the next revision. Throws
     /// SettingsValidationException with every problem, or SettingsConflictException when the files
     /// changed since they were read; nothing is written then.
     /// </summary>
@@ -61,9 +62,27 @@ public sealed class LauncherController
         if (problems.Length > 0)
             throw new SettingsValidationException(problems);
         Adapter.ApplySettings(Profile, draft, Snapshot.Revision);
+        try
+        {
+            foreach (var extension in Extensions.Where(extension => extension.HasChanges).ToArray())
+                extension.Apply();
+        }
+        finally
+        {
+            Read();
+        }
+    }
+
+    /// <summary>
+    /// Edits another of the adapter's profiles: its settings are read and every extension follows.
+    /// Unapplied edits are dropped.
+    /// </summary>
+    public void SwitchProfile(ProfileDescriptor profile)
+    {
+        Profile = profile;
         Read();
-        foreach (var extension in Extensions.Where(extension => extension.HasChanges).ToArray())
-            extension.Apply();
+        foreach (var extension in Extensions)
+            extension.ProfileChanged(profile);
     }
 
     /// <summary>Drops every unapplied edit: the settings are read again and each extension reloads.</summary>

@@ -99,7 +99,19 @@ public sealed partial class LauncherForm
         });
         top.Controls.AddRange([Caption("Controller"), devices, Caption("Mode"), mode]);
         var note = Wrapped(palette.Label("", 10, palette.Muted));
-        var shownDevices = "";
+
+        // Which pad each seat uses, for a game with more than one player.
+        var seats = Row();
+        seats.Visible = session.MaxPlayers > 1;
+        var seat = Choice("Seat", 120, Enumerable.Range(1, session.MaxPlayers).Select(number => $"Player {number}"), index =>
+        {
+            session.Seat = index + 1;
+            Show();
+        });
+        var seatDevice = Choice("Seat controller", 360, [], index => session.AssignSeat(session.Seat, index == 0 ? null : session.Devices[index - 1].ProfileKey));
+        seats.Controls.AddRange([Caption("Seat"), seat, Caption("uses"), seatDevice]);
+
+        string? shownDevices = null;
         shows.Add(() =>
         {
             var ids = string.Join("|", session.Devices.Select(device => device.InstanceId));
@@ -108,8 +120,15 @@ public sealed partial class LauncherForm
                 shownDevices = ids;
                 devices.Items.Clear();
                 devices.Items.AddRange(session.Devices.Select(device => (object)device.Name).ToArray());
+                seatDevice.Items.Clear();
+                seatDevice.Items.AddRange(session.Devices.Select(device => (object)device.Name).Prepend("Any controller").ToArray());
             }
             devices.SelectedIndex = session.Devices.ToList().FindIndex(device => device.InstanceId == session.SelectedDeviceId);
+            seat.SelectedIndex = session.Seat - 1;
+            var preferred = session.Draft.Players.FirstOrDefault(player => player.Seat == session.Seat)?.PreferredDeviceKey;
+            // A preferred pad that is not connected shows no entry.
+            seatDevice.SelectedIndex = preferred is null ? 0
+                : session.Devices.ToList().FindIndex(device => device.ProfileKey == preferred) is var position and >= 0 ? position + 1 : -1;
             mode.SelectedIndex = (int)session.Mode;
             note.Text = !session.Backend.Available ? session.Backend.UnavailableReason ?? "Controllers cannot be read here."
                 : session.Identification is { } found ? $"{found.Layout.Title}: {found.Reason}"
@@ -128,6 +147,21 @@ public sealed partial class LauncherForm
         {
             layout.SelectedIndex = ControllerLayouts.Menu.Select(entry => entry.Id).ToList().IndexOf(session.Profile.Layout);
             prompts.SelectedIndex = Array.IndexOf(styles, session.Profile.Prompts);
+        });
+
+        // The chosen pad's own profile, where the game keeps one for each pad.
+        var own = Row();
+        own.Visible = features.PerDeviceProfiles;
+        var profileName = new TextBox { Width = 200, BackColor = palette.Surface, ForeColor = palette.Text, BorderStyle = BorderStyle.FixedSingle, AccessibleName = "Profile name", Margin = new Padding(0, 4, 8, 0) };
+        var rename = palette.Button("Rename", () => session.Rename(profileName.Text), width: 110);
+        var forget = palette.Button("Forget this controller", () => session.ForgetDeviceProfile(), width: 220);
+        rename.AccessibleName = rename.Text;
+        forget.AccessibleName = forget.Text;
+        own.Controls.AddRange([Caption("This controller's profile"), profileName, rename, forget]);
+        shows.Add(() =>
+        {
+            profileName.Text = session.Profile.Name;
+            profileName.Enabled = rename.Enabled = forget.Enabled = session.EditingDeviceProfile;
         });
 
         var diagram = new ControllerDiagramView(session, palette) { Size = new Size(740, 340), Margin = new Padding(0, 0, 0, 8) };
@@ -159,13 +193,6 @@ public sealed partial class LauncherForm
             bindings.SelectedIndex = Math.Min(selected, bindings.Items.Count - 1);
             bindings.EndUpdate();
         });
-        // Picking a control on the diagram picks the first action it is bound to.
-        diagram.ControlActivated += control =>
-        {
-            var on = BindingEditor.ActionsOn(session.Profile, session.Actions, control).FirstOrDefault();
-            if (on.Action is not null)
-                bindings.SelectedIndex = session.Actions.ToList().IndexOf(on.Action);
-        };
         InputActionDefinition? Chosen()
         {
             if (bindings.SelectedIndex < 0)
@@ -190,7 +217,7 @@ public sealed partial class LauncherForm
         // What happens to the other action when a captured binding is already taken.
         var policy = Choice("When a button is taken", 230, ["Swap with the other action", "Take it from the other action", "Keep it on both"], _ => { });
         policy.SelectedIndex = 0;
-        session.Captured += (actionId, slot, binding) =>
+        void Bind(string actionId, int slot, PadBinding binding)
         {
             var action = session.Actions.First(value => value.Id == actionId);
             try
@@ -209,6 +236,24 @@ public sealed partial class LauncherForm
             {
                 Report(exception.Message, true);
             }
+        }
+        session.Captured += Bind;
+        // In Remap a control picked on the diagram is bound as a captured press would be: into the
+        // slot being captured, else the chosen action's first. Otherwise it picks the first action
+        // it is bound to.
+        diagram.ControlActivated += control =>
+        {
+            if (session.Mode == ControllerMode.Remap)
+            {
+                var (actionId, slot) = session.Capturing ?? (Chosen()?.Id, 0);
+                session.CancelCapture();
+                if (actionId is not null)
+                    Bind(actionId, slot, new PadBinding(control));
+                return;
+            }
+            var on = BindingEditor.ActionsOn(session.Profile, session.Actions, control).FirstOrDefault();
+            if (on.Action is not null)
+                bindings.SelectedIndex = session.Actions.ToList().IndexOf(on.Action);
         };
         var remap = Row();
         remap.Controls.AddRange(
@@ -228,6 +273,7 @@ public sealed partial class LauncherForm
                 if (Chosen() is { } action)
                     session.RestoreBinding(action.Id);
             }, width: 110),
+            palette.Button("Restore all", session.RestoreDefaults, width: 130),
             policy,
         ]);
         foreach (Control button in remap.Controls)
@@ -273,7 +319,7 @@ public sealed partial class LauncherForm
         test.AccessibleName = "Test vibration";
         rumble.Controls.Add(test);
 
-        page.Controls.AddRange([top, note, looks, diagram, pressed, bindings, remap, .. sticks, more, rumble]);
+        page.Controls.AddRange([top, note, seats, looks, own, diagram, pressed, bindings, remap, .. sticks, more, rumble]);
         session.Changed += Show;
         loaders.Add(Show);
 

@@ -17,6 +17,9 @@ public sealed partial class LauncherForm
     /// </summary>
     private Task running = Task.CompletedTask;
 
+    /// <summary>Shows the save backups again, after Play has made one.</summary>
+    private Action? showBackups;
+
     private Label Heading(string text)
     {
         var label = palette.Label(text);
@@ -131,31 +134,57 @@ public sealed partial class LauncherForm
             {
                 Report(action(), false);
             }
-            catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException)
+            catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException
+                or System.Text.Json.JsonException or KeyNotFoundException)
             {
                 Report(exception.Message, true);
             }
             Load();
+        }
+        // Import restores a file the player picks just as Restore restores a listed backup.
+        void Restore(SaveBackupEntry backup)
+        {
+            if (MessageBox.Show(this, $"Replace the saves with the backup {backup.Name}? The current saves are backed up first.", "Restore saves",
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
+                return;
+            Run(() => $"Restored {backup.Name}. The saves it replaced are in {SaveBackups.Restore(backup, saves.SaveSources(controller.Profile), saves.BackupDirectory(controller.Profile)).Name}.");
+        }
+        SaveBackupEntry? Chosen()
+        {
+            if (list.SelectedIndex < 0)
+                Report("Choose a backup first.", true);
+            return list.SelectedIndex < 0 ? null : shown[list.SelectedIndex];
         }
         var backUp = Named("Back up now", () => Run(() =>
             SaveBackups.Create(saves.SaveSources(controller.Profile), saves.BackupDirectory(controller.Profile), automatic: false) is { } entry
                 ? $"Backed up {entry.FileCount} file(s) as {entry.Name}." : "There are no save files to back up yet."), "Back up now");
         var restore = Named("Restore", () =>
         {
-            if (list.SelectedIndex < 0)
-            {
-                Report("Choose the backup to restore.", true);
-                return;
-            }
-            var backup = shown[list.SelectedIndex];
-            if (MessageBox.Show(this, $"Replace the saves with the backup {backup.Name}? The current saves are backed up first.", "Restore saves",
-                    MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
-                return;
-            Run(() => $"Restored {backup.Name}. The saves it replaced are in {SaveBackups.Restore(backup, saves.SaveSources(controller.Profile), saves.BackupDirectory(controller.Profile)).Name}.");
+            if (Chosen() is { } backup)
+                Restore(backup);
         }, "Restore");
+        var export = Named("Export…", () =>
+        {
+            if (Chosen() is not { } backup)
+                return;
+            using var dialog = new SaveFileDialog { Title = "Export a save backup", FileName = backup.Name, Filter = "Save backups (*.zip)|*.zip" };
+            if (dialog.ShowDialog(this) == DialogResult.OK)
+                Run(() =>
+                {
+                    File.Copy(backup.Path, dialog.FileName, overwrite: true);
+                    return $"Exported {backup.Name} to {dialog.FileName}.";
+                });
+        }, "Export");
+        var import = Named("Import…", () =>
+        {
+            using var dialog = new OpenFileDialog { Title = "Import a save backup", Filter = "Save backups (*.zip)|*.zip", CheckFileExists = true };
+            if (dialog.ShowDialog(this) == DialogResult.OK)
+                Restore(new SaveBackupEntry(dialog.FileName, Path.GetFileName(dialog.FileName), DateTimeOffset.Now, false, 0, 0));
+        }, "Import");
         page.Controls.Add(Wrapped(palette.Label($"Backups of your saves, newest first. One is made before each Play{(saves.BackupBeforePlay ? "" : " when switched on")}; the newest {saves.KeepBackups} of those are kept.", 10, palette.Muted)));
-        page.Controls.AddRange([list, Row(backUp, restore)]);
+        page.Controls.AddRange([list, Row(backUp, restore, export, import)]);
         loaders.Add(Load);
+        showBackups = Load;
         AddPage("Save backups", page);
     }
 
@@ -215,7 +244,12 @@ public sealed partial class LauncherForm
     private void Launch(LaunchPlan plan)
     {
         if (controller.Adapter is IGameSaves saves && saves.BackupBeforePlay)
+        {
             SaveBackups.Create(saves.SaveSources(controller.Profile), saves.BackupDirectory(controller.Profile), automatic: true, keepAutomatic: saves.KeepBackups);
+            showBackups?.Invoke();
+        }
+        // The game gets the pads: the controllers page opens them again when it next polls.
+        backend?.Suspend();
         if (controller.Adapter is IGameLaunchService service)
         {
             running = Watch(service.RunAsync(plan));

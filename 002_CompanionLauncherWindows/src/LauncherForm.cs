@@ -56,6 +56,12 @@ public sealed partial class LauncherForm : Form
         title.Font = LauncherPalette.Font(18, FontStyle.Bold);
         header.Controls.Add(title);
         header.Controls.Add(Wrapped(palette.Label(definition.Description, 10, palette.Muted)));
+        if (controller.Adapter.Profiles.Count > 1)
+        {
+            var profileHeading = palette.Label("Profile", 10, palette.Muted);
+            profileHeading.Margin = new Padding(0, 10, 0, 2);
+            header.Controls.AddRange([profileHeading, ProfileChoice()]);
+        }
 
         readiness = Wrapped(palette.Label("", 10.5f));
         readiness.AccessibleName = "Readiness";
@@ -129,6 +135,38 @@ public sealed partial class LauncherForm : Form
             tab.BackColor = i == index ? palette.Surface : palette.Rail;
             tab.ForeColor = i == index ? palette.Accent : palette.Text;
         }
+    }
+
+    /// <summary>
+    /// The choice of profile, for a game with more than one: a switch reads the chosen profile into
+    /// the pages, and the parts and Play act for it.
+    /// </summary>
+    private ComboBox ProfileChoice()
+    {
+        var list = new ComboBox
+        {
+            DropDownStyle = ComboBoxStyle.DropDownList, Width = 360, DisplayMember = nameof(ProfileDescriptor.Title),
+            BackColor = palette.Surface, ForeColor = palette.Text, AccessibleName = "Profile",
+        };
+        list.Items.AddRange(controller.Adapter.Profiles.ToArray<object>());
+        list.SelectedIndex = 0;
+        list.SelectedIndexChanged += (_, _) =>
+        {
+            if (list.SelectedItem is not ProfileDescriptor profile || profile == controller.Profile)
+                return;
+            try
+            {
+                controller.SwitchProfile(profile);
+            }
+            catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException or InvalidOperationException)
+            {
+                Report(exception.Message, true);
+                return;
+            }
+            ShowValues();
+            Report($"Showing {profile.Title}.", false);
+        };
+        return list;
     }
 
     /// <summary>A page that stacks its controls and scrolls when they overflow.</summary>

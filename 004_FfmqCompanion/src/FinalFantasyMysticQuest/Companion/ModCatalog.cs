@@ -328,9 +328,11 @@ public static class MusicPack
         var path = Path.Combine(Folder(context), "music", Guide);
         if (!File.Exists(path))
             throw new InvalidOperationException("music\\README.txt is not in the game folder.");
-        // Shell execution opens the guide in its associated program. Start may return null, and
-        // the handle is released at once.
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = path, UseShellExecute = true })?.Dispose();
+        // The guide opens in its associated program: through the shell on Windows, xdg-open
+        // elsewhere. Start may return null, and the handle is released at once.
+        System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+            ? new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + path.Replace("\"", "\\\"") + "\"") { UseShellExecute = false }
+            : new System.Diagnostics.ProcessStartInfo { FileName = path, UseShellExecute = true })?.Dispose();
         return Task.CompletedTask;
     }
 
