@@ -4,6 +4,7 @@ using Companion.Launcher.Input;
 using Companion.Launcher.Windows;
 using Xunit;
 using static Companion.Launcher.Input.PhysicalControl;
+using static Companion.Tests.PartsPageTests;
 
 namespace Companion.Tests;
 
@@ -96,8 +97,6 @@ public sealed class ControllersPageTests : IDisposable
     private static ControllerConfiguration Saved(PadGame game, ProfileDescriptor profile) =>
         ControllerConfigurationJson.Parse(File.ReadAllText(game.ControllerConfigurationPath(profile)));
 
-    private static string Status(Form form) => All(form).OfType<Label>().Single(label => label.AccessibleName == "Status").Text;
-
     /// <summary>Clicks the control where the diagram draws it.</summary>
     private static void ClickOnDiagram(Form form, PhysicalControl control)
     {
@@ -185,10 +184,10 @@ public sealed class ControllersPageTests : IDisposable
         Named<ComboBox>(form, "Mode").SelectedIndex = (int)ControllerMode.Remap;
         bindings.SelectedIndex = 0;
         Click(form, "Capture");
-        Assert.Equal("Connect a controller to capture a button, or pick one on the diagram.", Status(form));
+        Assert.Equal("Connect a controller to capture a button, or pick one on the diagram.", Shown(form, "Status"));
         ClickOnDiagram(form, West);
         Assert.Equal(["Jump: 3", "Run: 1"], bindings.Items.Cast<string>());
-        Assert.Equal("Jump now uses 3. Run now uses 1.", Status(form));
+        Assert.Equal("Jump now uses 3. Run now uses 1.", Shown(form, "Status"));
     }
 
     [Fact]
