@@ -199,6 +199,15 @@ public sealed class PartsPageTests : IDisposable
         Assert.StartsWith("Restored manual-", Shown(form, "Status"));
         // The safety backup of "second" is listed too.
         Assert.Equal(2, list.Items.Count);
+
+        // With the saves gone there is nothing to back up first.
+        Directory.Delete(game.Saves, true);
+        list.SelectedIndex = 1;
+        Answer("Yes");
+        Click(form, "Restore");
+        Assert.Equal("first", File.ReadAllText(save));
+        Assert.Matches(@"^Restored manual-[0-9-]+\.zip\.$", Shown(form, "Status"));
+        Assert.Equal(2, list.Items.Count);
     }
 
     [Fact]

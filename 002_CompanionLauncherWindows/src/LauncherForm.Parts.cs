@@ -147,7 +147,8 @@ public sealed partial class LauncherForm
             if (MessageBox.Show(this, $"Replace the saves with the backup {backup.Name}? The current saves are backed up first.", "Restore saves",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
                 return;
-            Run(() => $"Restored {backup.Name}. The saves it replaced are in {SaveBackups.Restore(backup, saves.SaveSources(controller.Profile), saves.BackupDirectory(controller.Profile)).Name}.");
+            Run(() => SaveBackups.Restore(backup, saves.SaveSources(controller.Profile), saves.BackupDirectory(controller.Profile)) is { } safety
+                ? $"Restored {backup.Name}. The saves it replaced are in {safety.Name}." : $"Restored {backup.Name}.");
         }
         SaveBackupEntry? Chosen()
         {

@@ -139,9 +139,9 @@ public static class SaveBackups
     /// <summary>Replaces the files this backup names — each
     /// verified against its recorded SHA-256 before anything is
     /// written — with a manual backup first snapshotting the
-    /// current ones. Files added since stay.
+    /// current ones, which is null when there are none. Files added since stay.
     /// </summary>
-    public static SaveBackupEntry Restore(
+    public static SaveBackupEntry? Restore(
         SaveBackupEntry backup, IReadOnlyList<string> sources, string backupDirectory)
     {
         var roots = sources.Select(source => Path.GetFullPath(source)).ToArray();
@@ -181,7 +181,7 @@ public static class SaveBackups
 
         // The current files are snapshotted only after verification, so a damaged backup never
         // produces a safety backup.
-        var safety = Create(sources, backupDirectory, automatic: false)!;
+        var safety = Create(sources, backupDirectory, automatic: false);
         foreach (var item in planned)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(item.Target)!);
