@@ -10,6 +10,7 @@ using game::Game;
 using game::SnesRecomp.MysticQuestCompanion;
 using Xunit;
 using static Companion.Tests.PartsPageTests;
+using AchievementRules = game::AchievementRules;
 using NativeConfig = game::NativeConfig;
 using RomCheck = game::RomCheck;
 using SetupPack = game::SetupPack;
@@ -296,6 +297,7 @@ public sealed class GameModuleTests : IDisposable
         Package("bad.twice", "1", "[[feature]]\nid = \"f\"\n[[feature]]\nid = \"f\"");
         Package("bad.line", "1", "[[feature]]\nid = \"f\"\nenabled");
         Package("bad.quote", "1", "[[feature]]\nid = f");
+        Package("bad.range", "1", "[[feature]]\nid = \"f\"\n[[option]]\nfeature = \"f\"\nid = \"o\"\ntype = \"integer\"\nmin = 5");
         Write(Path.Combine(packages, "bad.folder", "1", "manifest.toml"), "id = \"other\"\nversion = \"1\"\n");
         Write(Path.Combine(packages, "bad.format", "1", "manifest.toml"), "format_version = 2\nid = \"bad.format\"\nversion = \"1\"\n");
 
@@ -310,10 +312,19 @@ public sealed class GameModuleTests : IDisposable
             "bad.line 1 could not be read (invalid manifest line 5)",
             "bad.orphan 1 could not be read (an option names a feature the manifest does not declare)",
             "bad.quote 1 could not be read (id must be a quoted string)",
+            "bad.range 1 could not be read (option f/o has a min above its max)",
             "bad.section 1 could not be read (unsupported manifest section [[weird]])",
             "bad.twice 1 could not be read (duplicate feature f)",
         ], catalog.Warnings);
         Assert.Equal(catalog.Fingerprint, ModCatalog.CurrentFingerprint(folder));
+    }
+
+    [Fact]
+    public void AchievementRulesNameTheFirstBlockingItem()
+    {
+        Assert.Equal("Battle rewards is on", AchievementRules.Reason([("ffmq.gameplay", "battle_speed", "Battle speed"), ("ffmq.gameplay", "rewards", "Rewards")]));
+        // An item with no package is passed over; a feature with no rule blocks under its own name.
+        Assert.Equal("Walk is on", AchievementRules.Reason([(null, "walk", "Old walk"), ("my.mod", "walk", "Walk")]));
     }
 
     [Fact]

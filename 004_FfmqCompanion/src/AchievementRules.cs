@@ -52,7 +52,7 @@ public static class AchievementRules
         foreach (var rule in Rules.Where(rule => rule.Blocks))
             if (current.Any(item => item.Package == rule.Package && item.Feature == rule.Feature))
                 return rule.Reason ?? "A mod that changes the game is on";
-        var block = current.FirstOrDefault(item => Blocks(item.Package!, item.Feature));
+        var block = current.FirstOrDefault(item => item.Package is not null && Blocks(item.Package, item.Feature));
         // A default tuple has a null Package, so nothing blocks and no reason is returned.
         return block.Package is null ? null : $"{block.Option} is on";
     }

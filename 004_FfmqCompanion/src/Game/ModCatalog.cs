@@ -519,6 +519,11 @@ public sealed class ModCatalog
                 {
                     throw new InvalidDataException($"option {draft.Id}/{setting.Id} needs distinct choices");
                 }
+                // Guarantees a range for the clamp in SettingOption.
+                if (setting.Type == "integer" && setting.Minimum > setting.Maximum)
+                {
+                    throw new InvalidDataException($"option {draft.Id}/{setting.Id} has a min above its max");
+                }
 
                 // With no default, a boolean gets "false", a choice gets its first choice, and an
                 // integer gets min, which is 0 when min is also absent.
