@@ -81,6 +81,7 @@ public sealed class InputTests : IDisposable
         var joycon = ControllerLayouts.Get("joycon-single").Capabilities;
         Assert.True(joycon.Has(LeftStickUp) && !joycon.Has(RightStickUp) && !joycon.Has(LeftTrigger));
         Assert.False(ControllerLayouts.Get("snes").Capabilities.Has(LeftStickPress));
+        Assert.All(["snes", "8bitdo-sn30"], id => Assert.False(ControllerLayouts.Get(id).Capabilities.Has(RightStickUp)));
 
         // The diagram draws only what the layout has; a stick's circle is its press.
         var diagram = ControllerDiagrams.Get("xbox");
