@@ -1,4 +1,4 @@
-// 004 is referenced under an alias: its global UpdateService and update records would hide 001's.
+// FfmqCompanion is referenced under an alias: its global UpdateService and update records would hide CompanionLauncherUpdates'.
 extern alias game;
 
 using System.Diagnostics;
@@ -17,7 +17,7 @@ using SetupPack = game::SetupPack;
 
 namespace Companion.Tests;
 
-// The game module (004) and its program, run against game folders made here: the stand-in executable
+// The game module (FfmqCompanion) and its program, run against game folders made here: the stand-in executable
 // from stubs/, config.ini, widescreen.txt, one mod package, state.toml and ROM-like bytes that are not Rev 1.
 public sealed class GameModuleTests : IDisposable
 {

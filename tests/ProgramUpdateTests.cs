@@ -1,4 +1,4 @@
-// 004 is referenced under an alias: its global UpdateService and update records would hide 001's.
+// FfmqCompanion is referenced under an alias: its global UpdateService and update records would hide CompanionLauncherUpdates'.
 extern alias game;
 
 using System.Diagnostics;
@@ -15,7 +15,7 @@ using UpdateService = game::UpdateService;
 
 namespace Companion.Tests;
 
-// The program's own update (004's UpdateService) against a release feed served by `python3 -m http.server`
+// The program's own update (FfmqCompanion's UpdateService) against a release feed served by `python3 -m http.server`
 // on 127.0.0.1 from a folder made here: the feed JSON, the release zip and its .sha256.
 public sealed class ProgramUpdateTests : IDisposable
 {
