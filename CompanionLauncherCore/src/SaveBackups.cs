@@ -59,13 +59,13 @@ public static class SaveBackups
                     archive.CreateEntryFromFile(
                         file.FullName, entry, CompressionLevel.Optimal);
                     // This hash is what Restore later checks the stored entry against.
-                    using var shared = file.OpenRead();
+                    using var stream = file.OpenRead();
                     manifest.Add(new
                     {
                         entry,
                         source = file.FullName,
                         sha256 = Convert.ToHexString(
-                            SHA256.HashData(shared)).ToLowerInvariant(),
+                            SHA256.HashData(stream)).ToLowerInvariant(),
                         bytes = file.Length,
                     });
                 }
