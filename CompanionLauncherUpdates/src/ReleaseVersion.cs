@@ -88,7 +88,7 @@ public sealed class ReleaseVersion : IComparable<ReleaseVersion>, IEquatable<Rel
 	/// Equal versions print the same text, so hashing ToString agrees with Equals.
 	/// </summary>
 	public override int GetHashCode() => this.ToString().GetHashCode();
-	public override string ToString() => $"{this.Major}.{this.Minor}.{this.Patch}" + (this.Prerelease.Count == 0 ? "" : "-" + string.Join("."[0], this.Prerelease));
+	public override string ToString() => $"{this.Major}.{this.Minor}.{this.Patch}" + (this.Prerelease.Count == 0 ? "" : "-" + string.Join('.', this.Prerelease));
 	// For display only; ordering still uses the full Prerelease.
 	public string ShortLabel => this.Prerelease.Count == 2 && this.Prerelease[1].All(char.IsAsciiDigit)
 		? this.Prerelease[0] + " " + this.Prerelease[1]
