@@ -68,8 +68,7 @@ public sealed class UpdateService : IDisposable
         if (Platform is null || !PlatformPublished)
             return new UpdateCheck(CurrentVersion, null);
 
-        var from = CurrentVersion;
-        return new UpdateCheck(from, await client.FetchLatestAsync(Platform, cancel).ConfigureAwait(false));
+        return new UpdateCheck(CurrentVersion, await client.FetchLatestAsync(Platform, cancel).ConfigureAwait(false));
     }
 
     /// <summary>
