@@ -198,7 +198,7 @@ public sealed record PadBinding(PhysicalControl Control, PhysicalControl? Modifi
         if (parts.Length is < 1 or > 2 || !parts.All(part => PhysicalControls.TryParse(part, out _)))
             throw new FormatException("Unknown controller binding: " + text);
         // The last part is always the control. With two parts, the first becomes the modifier.
-        PhysicalControls.TryParse(parts[^1], out var held);
+        PhysicalControls.TryParse(parts[^1], out var control);
         PhysicalControl? modifier = null;
         if (parts.Length == 2)
         {
@@ -207,9 +207,9 @@ public sealed record PadBinding(PhysicalControl Control, PhysicalControl? Modifi
         }
         // Only a two-part binding can match here, since a lone control leaves modifier null. For
         // example, "south+SOUTH" is rejected.
-        if (modifier == held)
+        if (modifier == control)
             throw new FormatException("A chord needs two different controls.");
-        return new PadBinding(held, modifier);
+        return new PadBinding(control, modifier);
     }
 
     /// <summary>How this binding reads on <paramref name="layout"/>.</summary>
