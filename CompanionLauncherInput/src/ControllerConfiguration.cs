@@ -137,7 +137,7 @@ public static class BindingEditor
         var action = actions.FirstOrDefault(value => value.Id == actionId) ?? throw new ArgumentException("Unknown action.", nameof(actionId));
         if (binding.Modifier is not null && !action.AllowChord) throw new InvalidOperationException($"{action.Label} cannot use a button combination.");
         // && binds tighter than ||, so the modifier is only checked when there is one.
-        if (capabilities is not null && (!capabilities.Has(binding.Control) || binding.Modifier is { } control && !capabilities.Has(control)))
+        if (capabilities is not null && (!capabilities.Has(binding.Control) || binding.Modifier is { } modifier && !capabilities.Has(modifier)))
             throw new InvalidOperationException("This controller does not have that control.");
         if (slot < 0 || slot >= action.MaximumBindings) throw new ArgumentOutOfRangeException(nameof(slot));
 
