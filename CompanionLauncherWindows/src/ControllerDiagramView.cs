@@ -239,8 +239,8 @@ internal sealed class ControllerDiagramView : Control
         // sticks the device reports.
         foreach (var stick in diagram.Sticks.Where(stick => stick.Stick == AnalogStick.Left ? caps.LeftStick : caps.RightStick))
         {
-            using var base2 = new SolidBrush(Blend(palette.Background, Color.Black, 0.25f));
-            g.FillEllipse(base2, (float)(stick.X - stick.Radius - 10), (float)(stick.Y - stick.Radius - 10), (float)((stick.Radius * 2) + 20), (float)((stick.Radius * 2) + 20));
+            using var well = new SolidBrush(Blend(palette.Background, Color.Black, 0.25f));
+            g.FillEllipse(well, (float)(stick.X - stick.Radius - 10), (float)(stick.Y - stick.Radius - 10), (float)((stick.Radius * 2) + 20), (float)((stick.Radius * 2) + 20));
         }
 
         foreach (var item in diagram.VisibleControls(caps))
