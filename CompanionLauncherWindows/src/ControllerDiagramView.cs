@@ -289,7 +289,6 @@ internal sealed class ControllerDiagramView : Control
             // Pressed controls are filled with the accent, so their label switches ink for
             // contrast.
             var ink = isPressed ? palette.Rail : palette.Text;
-            var labelSize = item.LabelSize;
             // Mark each face in its brand button colour.
             if (layout.Prompts == PromptStyle.Xbox && item.Control is >= PhysicalControl.South and <= PhysicalControl.North && !isPressed)
             {
@@ -305,7 +304,7 @@ internal sealed class ControllerDiagramView : Control
             // A short label fits on the face. Only a label too long for the face reads below it.
             if (!outside)
             {
-                Centered(g, name, item.CenterX, item.CenterY, labelSize, ink, true);
+                Centered(g, name, item.CenterX, item.CenterY, item.LabelSize, ink, true);
             }
             // An outside label goes 12 units below the shape, unless the face has a caption, where
             // the caption branch prints the name instead.
