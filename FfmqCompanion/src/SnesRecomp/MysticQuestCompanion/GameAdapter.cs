@@ -583,7 +583,7 @@ public sealed class GameAdapter : JsonGameAdapterBase, IRetroAchievementsGame, I
     {
         string rom = values.TryGetValue(RomId, out var value) ? value.GetString() ?? "" : "";
         var check = RomCheck.Check(rom);
-        return check.Kind is not RomCheck.Kind.Rev1 ? null : new RaGameReference("Final Fantasy Mystic Quest", 909, check.Identity.Md5);
+        return check.Kind is not RomCheck.Kind.Rev1 ? null : new RaGameReference("Final Fantasy Mystic Quest", RomCheck.RetroAchievementsGameId, check.Identity.Md5);
     }
 
     // Any cheat that is switched on makes the session turn RetroAchievements off.
