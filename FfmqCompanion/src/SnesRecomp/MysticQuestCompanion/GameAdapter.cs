@@ -181,10 +181,9 @@ public sealed class GameAdapter : JsonGameAdapterBase, IRetroAchievementsGame, I
         candidates.Add(Path.Combine(folder, "Final Fantasy - Mystic Quest (USA) (Rev 1).sfc"));
         // The default file name is always the last candidate, so with a usable folder the result
         // is never null, even when no file exists yet.
-        string picked = candidates.FirstOrDefault(path => RomCheck.Check(path).Kind is RomCheck.Kind.Rev1) ??
+        return candidates.FirstOrDefault(path => RomCheck.Check(path).Kind is RomCheck.Kind.Rev1) ??
             candidates.FirstOrDefault(File.Exists) ??
             candidates[^1];
-        return picked;
     }
 
     // Overrides the contract's reading.
