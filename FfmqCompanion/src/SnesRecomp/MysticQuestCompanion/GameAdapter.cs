@@ -456,7 +456,7 @@ public sealed class GameAdapter : JsonGameAdapterBase, IRetroAchievementsGame, I
         }
 
         // A missing RomId value is checked as an empty path and reported by RomCheck's message.
-        var rom = RomCheck.Check(values.TryGetValue(RomId, out var value2) ? value2.GetString() ?? "" : "");
+        var rom = RomCheck.Check(values.TryGetValue(RomId, out var romValue) ? romValue.GetString() ?? "" : "");
         if (rom.Kind is not RomCheck.Kind.Rev1)
         {
             return new Readiness(false, rom.Message);
