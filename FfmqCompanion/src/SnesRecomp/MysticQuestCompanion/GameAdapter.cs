@@ -261,13 +261,13 @@ public sealed class GameAdapter : JsonGameAdapterBase, IRetroAchievementsGame, I
 
         if (!values.TryGetValue(FolderId, out var folder) || !Path.IsPathFullyQualified(folder.GetString() ?? ""))
         {
-            problems.Add($"{"Game folder"}: enter the full path of the folder holding {"FinalFantasyMysticQuestSNESRecomp.exe"}.");
+            problems.Add($"Game folder: enter the full path of the folder holding {GameProcess.Executable}.");
         }
 
         // The ROM field is checked for its name's shape only; whether the bytes are the right game is checked at Play (RomCheck).
         if (!values.TryGetValue(RomId, out var rom) || !Path.IsPathFullyQualified(rom.GetString() ?? ""))
         {
-            problems.Add($"{"Your ROM"}: enter the full path of your (USA) (Rev 1) ROM.");
+            problems.Add("Your ROM: enter the full path of your (USA) (Rev 1) ROM.");
         }
 
         problems.AddRange(Catalog.Validate(values));
