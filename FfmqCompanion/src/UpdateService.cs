@@ -149,9 +149,9 @@ public static partial class UpdateService
             // version.
             if(zip==null||(best!=null&&version<=best.Version)) continue;
             Uri.TryCreate(Text(release,"html_url"),UriKind.Absolute,out Uri page);
-            string name2=Text(release,"name");
+            string title=Text(release,"name");
             // The display name falls back to the tag when the release name is empty.
-            best=new UpdateRelease(version,tag,name2.Length==0?tag:name2,PlainText(Text(release,"body")),zip,checksum,page);
+            best=new UpdateRelease(version,tag,title.Length==0?tag:title,PlainText(Text(release,"body")),zip,checksum,page);
         }
         return best;
     }
