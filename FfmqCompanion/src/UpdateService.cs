@@ -727,7 +727,7 @@ public static partial class UpdateService
                 // too, not the player's. Path files may have been rewritten.
                 string here=Path.Combine(newDir,rel);
                 // PathFiles count as the same whatever their bytes.
-                if(File.Exists(here)&&SameContent(((FileInfo)entry).FullName,here,PathFiles.Contains(rel,StringComparer.OrdinalIgnoreCase))) continue;
+                if(File.Exists(here)&&SameContent(entry.FullName,here,PathFiles.Contains(rel,StringComparer.OrdinalIgnoreCase))) continue;
                 kept.Add(rel);
             }
         }
