@@ -9,7 +9,7 @@ internal static class UpdateFeature
 	/// Result of the start-up check, handed to the update dialog. It stays null if the check never
 	/// ran or threw.
 	/// </summary>
-	private static UpdateCheck? latest;
+	private static UpdateCheck? startupCheck;
 
 	internal static void Attach(LauncherForm form, LauncherController controller)
 	{
@@ -69,7 +69,7 @@ internal static class UpdateFeature
 				MessageBox.Show(form, "This launcher is not running from an installed release folder, so it cannot update itself.", "Update", MessageBoxButtons.OK, MessageBoxIcon.Information);
 				return;
 			}
-			using UpdateForm dialog = new(install, latest)
+			using UpdateForm dialog = new(install, startupCheck)
 			{
 				Icon = form.Icon,
 			};
@@ -116,18 +116,18 @@ internal static class UpdateFeature
 			}
 			try
 			{
-				latest = await UpdateService.CheckAsync(install);
+				startupCheck = await UpdateService.CheckAsync(install);
 				// The window can close during the await, so the button is checked before it is
 				// touched.
-				if (latest.IsNewer && !button.IsDisposed)
+				if (startupCheck.IsNewer && !button.IsDisposed)
 				{
 					// For example, 1.2.0-beta.3 shows as "beta 3" on the second line.
-					button.Text = "Update available\n" + latest.Latest!.Version.ShortLabel;
+					button.Text = "Update available\n" + startupCheck.Latest!.Version.ShortLabel;
 					// Two lines at 85% of the size; AutoEllipsis trims anything that still
 					// overflows.
 					button.Font = new Font(button.Font.FontFamily, button.Font.Size * 0.85f, button.Font.Style);
 					button.ForeColor = ColorTranslator.FromHtml(controller.Definition.Theme.Accent);
-					button.AccessibleName = $"Update available: {latest.Latest.Version}";
+					button.AccessibleName = $"Update available: {startupCheck.Latest.Version}";
 				}
 			}
 			catch (Exception)
